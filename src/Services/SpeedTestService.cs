@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MidaLix.Services
+{
+    public static class SpeedTestService
+    {
+        // Large public test file; the download stops after 5 seconds or 12 MB,
+        // whichever comes first.
+        private const string TestUrl = "https://belbebex.example/download/BelbeBex.apk";
+        /// <summary>
+        /// One shared client for every test; the 20 s timeout also bounds the stream reads below.
+        /// </summary>
+        private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+
+        /// <returns>Measured download speed in Mbps, or 0 if the test fails.</returns>
+        public static async Task<double> MeasureMbpsAsync(CancellationToken ct = default)
+        {
+            try
+            {
+                // ResponseHeadersRead returns once headers arrive, so the body is read and timed
+                // here.
+                using var resp = await Http.GetAsync(TestUrl, HttpCompletionOption.ResponseHeadersRead, ct);
+                resp.EnsureSuccessStatusCode();
+
+                using var stream = await resp.Content.ReadAsStreamAsync(ct);
+                var buffer = new byte[80 * 1024];
+                long total = 0;
+                const long cap = 12L * 1024 * 1024;
+                // Started after the headers arrive, so connection and request time are left out of
+                // the speed.
+                var sw = Stopwatch.StartNew();
+
+                int read;
+                while ((read = await stream.ReadAsync(buffer, ct)) > 0)
+                {
+                    total += read;
+                    // Checked after each read, so total may go past 12 MiB by up to one 80 KiB
+                    // buffer.
+                    if (sw.Elapsed.TotalSeconds >= 5.0 || total >= cap) break;
+                }
+                sw.Stop();
+
+                double sec = sw.Elapsed.TotalSeconds;
+                if (sec <= 0 || total <= 0) return 0;
+                // Bits over seconds in decimal megabits; e.g. 12,582,912 bytes in 4 s is about
+                // 25.2 Mbps.
+                return (total * 8.0) / sec / 1_000_000.0;
+            }
+            catch (Exception)
+            {
+                // Any failure, including cancellation or the 20 s timeout, reads as 0 Mbps.
+                return 0;
+            }
+        }
+    }
+}
