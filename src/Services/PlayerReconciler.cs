@@ -1,5 +1,18 @@
 namespace MidaLix.Services;
 
+/// <summary>A paired, detected screen that should have a player, at its virtual-screen bounds.</summary>
+public sealed record DesiredScreen(string StableId, string ScreenCode, int Left, int Top, int Width, int Height);
+
+/// <summary>What an open player shows and where it stands.</summary>
+public sealed record OpenPlayerState(string? ScreenCode, int Left, int Top, int Width, int Height);
+
+/// <summary>Players to open, StableIds to close and players to move, in the order a host runs them:
+/// closes, then opens, then moves.</summary>
+public sealed record ReconcileActions(
+    IReadOnlyList<DesiredScreen> ToOpen,
+    IReadOnlyList<string> ToClose,
+    IReadOnlyList<DesiredScreen> ToMove);
+
 /// <summary>What a future multi-screen host must do to make its open windows match the
 /// desired set. Content changes on an unchanged screen are not in here: a screen window
 /// owns its own playlist refresh and swaps items in place.</summary>

@@ -30,7 +30,7 @@ public class PlaylistService
 
     /// <summary>Queries the server. The response is a complete snapshot — all items,
     /// rotation, applets.</summary>
-    public async Task<PlaylistResult> FetchAsync(string pairingCode, string? currentHash)
+    public async Task<PlaylistResult> FetchAsync(string pairingCode, string? currentHash = null)
     {
         try
         {

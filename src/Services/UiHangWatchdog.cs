@@ -227,6 +227,27 @@ namespace MidaLix.Services
                 $"Scheduling a relaunch and terminating this process. (Restart {restartCount} of " +
                 $"{MaxRestartsInWindow} allowed within {RestartLoopWindow.TotalMinutes:F0} minutes.)");
 
+            ScheduleRelaunch();
+
+            try
+            {
+                // A clean shutdown could block forever on the same wedged dispatcher, so kill
+                // the process outright.
+                Process.GetCurrentProcess().Kill();
+            }
+            catch
+            {
+                // Fallback when Kill itself throws, so the process still ends.
+                Environment.Exit(1);
+            }
+        }
+
+        /// <summary>
+        /// Schedules a fresh launch of this executable once this process has exited; also used by
+        /// the remote-restart command. A failure is logged and the caller ends the process anyway.
+        /// </summary>
+        internal static void ScheduleRelaunch()
+        {
             // A throwaway script waits for this process to disappear, starts the executable
             // again and deletes itself.
             try
@@ -263,18 +284,6 @@ namespace MidaLix.Services
                 // The process is killed even when no relaunch could be scheduled; staying wedged
                 // is worse than staying down.
                 AppLog.Write("UiHangWatchdog", "Failed to schedule relaunch (" + e.Message + "). Terminating anyway.");
-            }
-
-            try
-            {
-                // A clean shutdown could block forever on the same wedged dispatcher, so kill
-                // the process outright.
-                Process.GetCurrentProcess().Kill();
-            }
-            catch
-            {
-                // Fallback when Kill itself throws, so the process still ends.
-                Environment.Exit(1);
             }
         }
 

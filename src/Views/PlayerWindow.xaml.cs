@@ -70,7 +70,7 @@ namespace MidaLix.Views
         private const uint SWP_SHOWWINDOW = 0x0040;
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+        internal static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
 
         /// <summary>Prepared fullscreen media, keyed by file path and target render width.</summary>
         private readonly DecodedImageCache _images = new DecodedImageCache();
