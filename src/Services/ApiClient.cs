@@ -11,7 +11,18 @@ namespace MidaLix.Services;
 /// restart-check, device-info and account-plan-info.</summary>
 public class ApiClient
 {
-    private const string ApiBase = "https://signage-dashboard.example/dashboard/api";
+    private const string DefaultApiBase = "https://signage-dashboard.example/dashboard/api";
+
+    /// <summary>The dashboard API base; the ICE_API_BASE environment variable overrides it.</summary>
+    internal static string ApiBase
+    {
+        get
+        {
+            var env = Environment.GetEnvironmentVariable("ICE_API_BASE");
+            return string.IsNullOrWhiteSpace(env) ? DefaultApiBase : env.Trim().TrimEnd('/');
+        }
+    }
+
     /// <summary>
     /// One static HttpClient is shared by every call, and its 20-second timeout applies to each
     /// request.

@@ -18,7 +18,7 @@ public class PlaylistResult
 public class PlaylistService
 {
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
-    private const string ApiUrl = "https://signage-dashboard.example/dashboard/api/get-playlist-orientation-ping-hash.php";
+    private static string ApiUrl => $"{ApiClient.ApiBase}/get-playlist-orientation-ping-hash.php";
 
     /// <summary>The whole server is unreachable — every screen falls back to cached
     /// content. One issue for the lot, never one per screen.</summary>

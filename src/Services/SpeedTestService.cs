@@ -10,7 +10,17 @@ namespace MidaLix.Services
     {
         // Large public test file; the download stops after 5 seconds or 12 MB,
         // whichever comes first.
-        private const string TestUrl = "https://belbebex.example/download/BelbeBex.apk";
+        private const string DefaultTestUrl = "https://belbebex.example/download/BelbeBex.apk";
+
+        /// <summary>The ICE_SPEEDTEST_URL environment variable overrides the test file.</summary>
+        private static string TestUrl
+        {
+            get
+            {
+                var env = Environment.GetEnvironmentVariable("ICE_SPEEDTEST_URL");
+                return string.IsNullOrWhiteSpace(env) ? DefaultTestUrl : env.Trim();
+            }
+        }
         /// <summary>
         /// One shared client for every test; the 20 s timeout also bounds the stream reads below.
         /// </summary>
