@@ -21,6 +21,7 @@ namespace MidaLix.Services
                 return string.IsNullOrWhiteSpace(env) ? DefaultTestUrl : env.Trim();
             }
         }
+
         /// <summary>
         /// One shared client for every test; the 20 s timeout also bounds the stream reads below.
         /// </summary>
