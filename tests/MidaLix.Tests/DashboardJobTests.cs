@@ -70,9 +70,9 @@ public class DashboardJobTests
         var persisted = playlist.LoadPersisted("1111111");
         Assert.Equal(result.Items.Select(i => i.FilePath), persisted!.Items.Select(i => i.FilePath));
 
-        var gone = await playlist.FetchAsync("2222222");
+        var gone = await playlist.FetchAsync("9999999");
         Assert.Equal("not_found", gone.Error);
-        Assert.True(SystemIssues.IsActive(PlaylistService.ScreenKeyPrefix + "2222222"));
+        Assert.True(SystemIssues.IsActive(PlaylistService.ScreenKeyPrefix + "9999999"));
     }
 
     [Fact]
