@@ -138,7 +138,9 @@ namespace MidaLix.Services
                 if (_inFlightDownloads.TryGetValue(local, out var existing)) return existing;
 
                 var task = DownloadAndUntrackAsync(url, local);
-                _inFlightDownloads[local] = task;
+                // A download that failed before its first await (low disk space, an unpaired
+                // scope) has already untracked itself; tracking it now would replay that failure.
+                if (!task.IsCompleted) _inFlightDownloads[local] = task;
                 return task;
             }
         }
@@ -305,7 +307,9 @@ namespace MidaLix.Services
             await using (var http = await resp.Content.ReadAsStreamAsync())
             await using (var fs = File.Create(partPath))
             {
-                await CopyPacedAsync(http, fs, SettingsStore.Current.SpeedLimitMbps);
+                // The client's timeout ends with the headers; a body that brings nothing for as long
+                // fails the copy instead of holding this download and its waiters forever.
+                await CopyPacedAsync(http, fs, SettingsStore.Current.SpeedLimitMbps, _http.Timeout);
             }
 
             // Without a Content-Length no size check is possible and whatever arrived is accepted.
@@ -327,11 +331,12 @@ namespace MidaLix.Services
         ///
         /// Pacing is deadline-based: after each chunk we sleep until the copied
         /// byte count matches the elapsed time, so a slow chunk borrows from the
-        /// next instead of accumulating drift.
+        /// next instead of accumulating drift. A read that brings nothing for stallTimeout fails
+        /// the copy.
         /// </summary>
-        public static async Task CopyPacedAsync(Stream src, Stream dst, int mbps)
+        public static async Task CopyPacedAsync(Stream src, Stream dst, int mbps, TimeSpan? stallTimeout = null)
         {
-            if (mbps <= 0)
+            if (mbps <= 0 && stallTimeout == null)
             {
                 await src.CopyToAsync(dst);
                 return;
@@ -342,12 +347,16 @@ namespace MidaLix.Services
             var buffer = new byte[65536];
             var clock = System.Diagnostics.Stopwatch.StartNew();
             long written = 0;
+            var stallAfter = stallTimeout ?? System.Threading.Timeout.InfiniteTimeSpan;
+            using var stall = new System.Threading.CancellationTokenSource(stallAfter);
 
             int read;
-            while ((read = await src.ReadAsync(buffer)) > 0)
+            while ((read = await src.ReadAsync(buffer, stall.Token)) > 0)
             {
+                stall.CancelAfter(stallAfter);
                 await dst.WriteAsync(buffer.AsMemory(0, read));
                 written += read;
+                if (mbps <= 0) continue;   // unlimited: only the stall bound applies
 
                 var budgetedSeconds = written / bytesPerSecond;
                 var wait = budgetedSeconds - clock.Elapsed.TotalSeconds;

@@ -41,6 +41,7 @@ public class DashboardJobTests
         Assert.False(Directory.Exists(MediaCacheService.GetCacheDirFor("1111111")));
         Assert.False(await cache.StageAllAsync(urls));
         Assert.False(Directory.Exists(MediaCacheService.GetCacheDirFor("1111111")));
+        Assert.True(await new MediaCacheService("1111111").StageAllAsync(urls));   // paired again
     }
 
     [Fact]

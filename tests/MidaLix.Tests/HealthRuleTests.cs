@@ -105,6 +105,11 @@ public class HealthRuleTests
 
         cache.Cleanup(new[] { a, late });
         Assert.Equal((true, false, true), (cache.IsCached(a), cache.IsCached(b), cache.IsCached(late)));
+
+        using var stalled = new OneReplyServer(200, "the first bytes", stall: true);
+        await using var body = await new HttpClient().GetStreamAsync(stalled.BaseUrl);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => MediaCacheService.CopyPacedAsync(body, Stream.Null, 0, TimeSpan.FromSeconds(1)));
     }
 
     [Fact]
