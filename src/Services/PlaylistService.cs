@@ -78,11 +78,14 @@ public class PlaylistService
                     "screen is not paired on the server any more.");
                 return new PlaylistResult { Error = code };
             }
+            // An error status without an "error" property is no playlist either: the cached reply
+            // stays, as after any failure.
+            if (!resp.IsSuccessStatusCode) return new PlaylistResult { Changed = false, Hash = currentHash };
             SystemIssues.Resolve(ScreenKeyPrefix + pairingCode);
 
             // A missing "changed" counts as true, so a server that never sends it always gets a
-            // full parse and a fresh copy on disk.
-            var changed = root.TryGetProperty("changed", out var c) ? c.GetBoolean() : true;
+            // full parse and a fresh copy on disk. It is read as loosely as the item flags.
+            var changed = !root.TryGetProperty("changed", out _) || Bool(root, "changed");
             if (!changed)
             {
                 // The caller's hash is echoed back so the next request sends the same hash again.

@@ -74,6 +74,19 @@ public class DashboardJobTests
         var gone = await playlist.FetchAsync("9999999");
         Assert.Equal("not_found", gone.Error);
         Assert.True(SystemIssues.IsActive(PlaylistService.ScreenKeyPrefix + "9999999"));
+
+        using (var failing = new OneReplyServer(500, """{ "message": "maintenance" }"""))
+        {
+            Environment.SetEnvironmentVariable("ICE_API_BASE", failing.BaseUrl);
+            var kept = await playlist.FetchAsync("1111111", result.Hash);
+            Assert.Equal((false, result.Hash), (kept.Changed, kept.Hash));
+            Assert.Equal(2, playlist.LoadPersisted("1111111")!.Items.Count);
+        }
+        using (var loose = new OneReplyServer(200, """{ "changed": 1, "playlist": [ { "file_type": "image", "file_path": "/c.png" } ] }"""))
+        {
+            Environment.SetEnvironmentVariable("ICE_API_BASE", loose.BaseUrl);
+            Assert.Equal("/c.png", (await playlist.FetchAsync("1111111", result.Hash)).Items.Single().FilePath);
+        }
     }
 
     [Fact]
