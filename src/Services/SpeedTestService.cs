@@ -23,7 +23,8 @@ namespace MidaLix.Services
         }
 
         /// <summary>
-        /// One shared client for every test; the 20 s timeout also bounds the stream reads below.
+        /// One shared client for every test; its 20 s timeout ends with the headers, so the stream
+        /// reads below take the same bound from their own token.
         /// </summary>
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -32,12 +33,14 @@ namespace MidaLix.Services
         {
             try
             {
+                using var bound = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                bound.CancelAfter(Http.Timeout);
                 // ResponseHeadersRead returns once headers arrive, so the body is read and timed
                 // here.
                 using var resp = await Http.GetAsync(TestUrl, HttpCompletionOption.ResponseHeadersRead, ct);
                 resp.EnsureSuccessStatusCode();
 
-                using var stream = await resp.Content.ReadAsStreamAsync(ct);
+                using var stream = await resp.Content.ReadAsStreamAsync(bound.Token);
                 var buffer = new byte[80 * 1024];
                 long total = 0;
                 const long cap = 12L * 1024 * 1024;
@@ -46,7 +49,7 @@ namespace MidaLix.Services
                 var sw = Stopwatch.StartNew();
 
                 int read;
-                while ((read = await stream.ReadAsync(buffer, ct)) > 0)
+                while ((read = await stream.ReadAsync(buffer, bound.Token)) > 0)
                 {
                     total += read;
                     // Checked after each read, so total may go past 12 MiB by up to one 80 KiB

@@ -515,9 +515,13 @@ public static class UpdateService
 
             var buffer = new byte[81920];
             var lastPct = -1;
+            // The client's timeout ends with the headers; a body that brings nothing for as long
+            // fails the update instead of hanging it.
+            using var stall = new CancellationTokenSource(Http.Timeout);
             int read;
-            while ((read = await src.ReadAsync(buffer)) > 0)
+            while ((read = await src.ReadAsync(buffer, stall.Token)) > 0)
             {
+                stall.CancelAfter(Http.Timeout);
                 await dst.WriteAsync(buffer.AsMemory(0, read));
                 downloaded += read;
 

@@ -130,6 +130,12 @@ public class DashboardJobTests
         using var server = new DashboardServer();
 
         Assert.True(await SpeedTestService.MeasureMbpsAsync() > 0);
+
+        using var stalled = new OneReplyServer(200, "the first bytes", stall: true);
+        Environment.SetEnvironmentVariable("ICE_SPEEDTEST_URL", stalled.BaseUrl);
+        var measure = SpeedTestService.MeasureMbpsAsync();
+        Assert.Same(measure, await Task.WhenAny(measure, Task.Delay(TimeSpan.FromSeconds(40))));
+        Assert.Equal(0, await measure);
     }
 
     [Fact]
