@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -629,6 +630,7 @@ namespace MidaLix.Views
                     }
                     catch (Exception)
                     {
+                        if (gen != _cycleGen) return;  // a reload restarted the rotation while we loaded
                         continue; // next item
                     }
 
@@ -977,9 +979,9 @@ namespace MidaLix.Views
             if (string.IsNullOrWhiteSpace(value)) return fallback;
             value = value.Trim();
             if (value.EndsWith("%"))
-                return double.TryParse(value[..^1], out var pct) ? total * pct / 100.0 : fallback;
+                return double.TryParse(value[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out var pct) ? total * pct / 100.0 : fallback;
             if (value.EndsWith("px")) value = value[..^2];
-            return double.TryParse(value, out var px) ? px : fallback;
+            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var px) ? px : fallback;
         }
 
         private static async Task<CoreWebView2Environment> GetEnvAsync()
