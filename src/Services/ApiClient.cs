@@ -147,8 +147,8 @@ public class ApiClient
                 will_recover_unattended = restartReadiness.WillRecoverUnattended,
                 restart_readiness_message = restartReadiness.WillRecoverUnattended ? null : restartReadiness.Warning,
             };
-            // The response is neither read nor checked.
-            await _http.PostAsJsonAsync($"{ApiBase}/device-info.php", payload);
+            // The response is neither read nor checked, only released.
+            using var resp = await _http.PostAsJsonAsync($"{ApiBase}/device-info.php", payload);
         }
         catch { /* non-fatal */ }
     }

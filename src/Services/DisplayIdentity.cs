@@ -79,8 +79,9 @@ public static class DisplayIdentity
     public static PortType MapPort(uint tech) => tech switch
     {
         5u => PortType.Hdmi,
+        6u => PortType.BuiltIn,              // internal LVDS
         10u => PortType.DisplayPortExternal,
-        11u => PortType.BuiltIn,             // internal LVDS
+        11u => PortType.BuiltIn,             // embedded DisplayPort
         0x80000000u => PortType.BuiltIn,     // internal / embedded panel
         _ => PortType.Unknown,               // VGA, DVI, UDI, Miracast, …
     };

@@ -196,8 +196,12 @@ namespace MidaLix.Views
             StatusText.Text = "Pairing device...";
 
             string deviceId = DeviceIdentity.GetOrCreateDeviceId();
+            // A fresh source per attempt, made before the first request; Back cancels whichever
+            // attempt is current through this field.
+            var attempt = _pollCts = new CancellationTokenSource();
 
             var result = await _api.PairScreenAsync(code, deviceId, DeviceIdentity.GetDeviceInfoString());
+            if (attempt.IsCancellationRequested) return;
             if (!result.Success)
             {
                 StatusText.Text = $"Pairing failed: {result.Message}";
@@ -219,10 +223,7 @@ namespace MidaLix.Views
 
         private async Task PollUntilPairedAsync(string code)
         {
-            // A fresh source per attempt; Back cancels whichever attempt is current through this
-            // field.
-            _pollCts = new CancellationTokenSource();
-            var token = _pollCts.Token;
+            var token = _pollCts!.Token;
 
             // At most 100 checks with 3 s between them, so the timeout message appears after about
             // 300 s plus the time the checks themselves take.

@@ -41,6 +41,8 @@ namespace MidaLix.Views
             _detection = detection;
             _api = api;
             VersionFooter.Text = "Signage Hub  ·  v" + DeviceInfoProvider.AppVersion;
+            // Subscribed once here; each Loaded only starts the timer again.
+            _refreshTimer.Tick += (_, _) => LoadDisplays();
 
             // Wire the live checks (display detection + hot-swap, plan, issues, updates)
             // each time this page is loaded.
@@ -59,10 +61,6 @@ namespace MidaLix.Views
                 RenderIssues();
 
                 _refreshTimer.Interval = TimeSpan.FromSeconds(5);
-                // Each Loaded adds another Tick handler and Unloaded never removes it, so after
-                // several load cycles each tick calls LoadDisplays once per past load; the
-                // signature check turns the extra calls into no-ops when nothing changed.
-                _refreshTimer.Tick += (_, _) => LoadDisplays();
                 _refreshTimer.Start();
             };
             Unloaded += (_, _) =>
