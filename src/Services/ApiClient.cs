@@ -113,13 +113,13 @@ public class ApiClient
         catch { return false; }
     }
 
-    /// <summary>Sends hardware model, chassis type, OS version, app version, network
+    /// <summary>Sends hardware model and manufacturer, OS version, app version, network
     /// details and unattended-restart readiness to the dashboard. Best-effort.</summary>
     public async Task SendDeviceInfoAsync(string pairingCode, string deviceId)
     {
         try
         {
-            var (chassis, model) = DeviceInfoProvider.Hardware();
+            var (manufacturer, model) = DeviceInfoProvider.Hardware();
             var (networkType, networkName, ipAddress) = DeviceInfoProvider.Network();
             var restartReadiness = UnattendedRestartCheck.Evaluate();
             var payload = new
@@ -129,10 +129,10 @@ public class ApiClient
                 platform = "windows",
                 device_info = new
                 {
-                    // Hardware manufacturer+model, falling back to the computer name;
-                    // chassis type falls back to "PC".
+                    // Hardware model, falling back to the computer name; the manufacturer goes as
+                    // the device type, falling back to "PC".
                     model = string.IsNullOrWhiteSpace(model) ? DeviceInfoProvider.MachineName : model,
-                    device_type = string.IsNullOrWhiteSpace(chassis) ? "PC" : chassis,
+                    device_type = string.IsNullOrWhiteSpace(manufacturer) ? "PC" : manufacturer,
                     os_version = DeviceInfoProvider.OsVersionShort,
                     app_version = DeviceInfoProvider.AppVersion,
                 },

@@ -38,8 +38,8 @@ namespace MidaLix.Services
                 sb.AppendLine($"machine   : {DeviceInfoProvider.MachineName}  ({DeviceInfoProvider.OsVersionShort})");
                 // Network details are read outside any section, so the header block always shows
                 // the address the PC had when the report was written.
-                var (ip, subnet, gw) = DeviceInfoProvider.Network();
-                sb.AppendLine($"network   : {ip} / {subnet} / {gw}");
+                var (type, name, ip) = DeviceInfoProvider.Network();
+                sb.AppendLine($"network   : {type} / {name} / {ip}");
                 sb.AppendLine($"keepawake : {(DisplayKeepAwake.IsEngaged ? "engaged" : "not engaged")}");
                 sb.AppendLine();
 
