@@ -256,7 +256,7 @@ namespace MidaLix.Services
                 var drive = new DriveInfo(root);
                 // A drive that is not ready gives no finding; the limit is 1 GiB (1,073,741,824
                 // bytes).
-                if (!drive.IsReady || drive.AvailableFreeSpace >= 1024L * 1024 * 1024) return null;
+                if (!drive.IsReady || drive.AvailableFreeSpace >= MediaCacheService.MinimumFreeBytes) return null;
                 return new(DiskKey, IssueSeverity.Error,
                     $"Disk {root} is almost full.",
                     $"Only {drive.AvailableFreeSpace / (1024 * 1024)} MB free on {root}. New content and software updates will NOT download until at least 1 GB is free; screens keep playing what is already cached. Free up space on this PC.");

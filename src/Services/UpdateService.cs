@@ -497,7 +497,7 @@ public static class UpdateService
             Report("Couldn't install the update — PowerShell problem, see the Hub.");
             return;
         }
-        SystemIssues.Resolve("prereq.powershell");
+        SystemIssues.Resolve(PrerequisiteMonitor.PowerShellKey);
 
         // Clear leftovers from an interrupted run before taking a new random name.
         foreach (var stale in Directory.GetFiles(dir, "MidaLix.update.*.exe"))

@@ -352,7 +352,7 @@ namespace MidaLix.Views
 
                 string code = _display.ScreenCode;
                 SystemIssues.Resolve("server.notfound." + _display.StableId);
-                SystemIssues.Resolve("api.screen." + code);
+                SystemIssues.Resolve(PlaylistService.ScreenKeyPrefix + code);
                 SystemIssues.Report("server.unpaired." + _display.StableId, IssueSeverity.Error,
                     "Screen " + code + " was unpaired by the server.",
                     $"The server replied '{result.Error}' {NotFoundRepliesBeforeUnpair} times in a row, so this PC removed the pairing for \"{_display.DisplayLabel}\" and closed its player; the panel is now dark. "

@@ -44,9 +44,7 @@ public partial class SettingsView : UserControl
         bool online = string.Equals(_display.LiveStatus, "online", StringComparison.OrdinalIgnoreCase);
         // Any status other than "online" is shown as received. A null status shows as "Offline".
         ScreenStatusText.Text = online ? "Online" : (_display.LiveStatus ?? "Offline");
-        ScreenStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-            online ? System.Windows.Media.Color.FromRgb(46, 125, 50)
-                   : System.Windows.Media.Color.FromRgb(136, 136, 136));
+        ScreenStatusText.Foreground = (System.Windows.Media.Brush)FindResource(online ? "Status.Online" : "Muted.Text");
         DisplaySourceText.Text = _display.PortLabel;
         ResolutionText.Text = _display.ResolutionLabel;
 
@@ -146,9 +144,9 @@ public partial class SettingsView : UserControl
         // an overlapping test.
         TestSpeedButton.IsEnabled = false;
         SpeedResultText.Text = "Testing…";
-        SpeedResultText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(102, 102, 102));
+        SpeedResultText.Foreground = (System.Windows.Media.Brush)FindResource("Label.Text");
         double mbps = await SpeedTestService.MeasureMbpsAsync();
-        SpeedResultText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(17, 17, 17));
+        SpeedResultText.Foreground = (System.Windows.Media.Brush)FindResource("Body.Text");
         // A zero or negative measurement is treated as a failed test.
         SpeedResultText.Text = mbps > 0 ? $"{mbps:F1} Mbps" : "Test failed";
         TestSpeedButton.IsEnabled = true;
