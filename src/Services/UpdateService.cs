@@ -95,14 +95,8 @@ public static class UpdateService
         catch { }
     }
     private static string StartupVerifiedMarkerPath
-    {
-        get
-        {
-            var app = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                              "MidaLix");
-            return Path.Combine(app, "startup_ok.marker");
-        }
-    }
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                        "MidaLix", "startup_ok.marker");
 
     /// <summary>
     /// The last update failure, read from the Hub's data folder. The helper
@@ -544,14 +538,13 @@ public static class UpdateService
 
         Report("Installing update… the app will restart.");
 
-        var newInfo = new FileInfo(newExe);
         if (total > 0 && downloaded != total)
         {
             TryDelete(newExe);
             throw new IOException(
                 $"Incomplete update download: {downloaded}/{total} bytes. Not installing a partial exe.");
         }
-        if (newInfo.Length < 1_000_000)
+        if (new FileInfo(newExe).Length < 1_000_000)
         {
             TryDelete(newExe);
             throw new IOException($"Update file too small");

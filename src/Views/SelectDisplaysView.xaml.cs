@@ -182,7 +182,7 @@ namespace MidaLix.Views
                 }
                 // When WillRecoverUnattended is false, Warning is expected to carry text; any
                 // exception during evaluation leaves the banner as it was.
-                RestartWarningText.Text = readiness.Warning!;
+                RestartWarningText.Text = readiness.Warning;
                 RestartWarningBanner.Visibility = Visibility.Visible;
             }
             catch (Exception)
@@ -365,8 +365,7 @@ namespace MidaLix.Views
             };
             textPanel.Children.Add(nameText);
 
-            var statusLine = BuildStatusLine(d);
-            textPanel.Children.Add(statusLine);
+            textPanel.Children.Add(BuildStatusLine(d));
 
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
