@@ -13,7 +13,7 @@ public sealed record ReconcileActions(
     IReadOnlyList<string> ToClose,
     IReadOnlyList<DesiredScreen> ToMove);
 
-/// <summary>What a future multi-screen host must do to make its open windows match the
+/// <summary>What the hub must do to make its open player windows match the
 /// desired set. Content changes on an unchanged screen are not in here: a screen window
 /// owns its own playlist refresh and swaps items in place.</summary>
 public static class PlayerReconciler
