@@ -334,26 +334,19 @@ namespace MidaLix.Services
         /// next instead of accumulating drift. A read that brings nothing for stallTimeout fails
         /// the copy.
         /// </summary>
-        public static async Task CopyPacedAsync(Stream src, Stream dst, int mbps, TimeSpan? stallTimeout = null)
+        public static async Task CopyPacedAsync(Stream src, Stream dst, int mbps, TimeSpan stallTimeout)
         {
-            if (mbps <= 0 && stallTimeout == null)
-            {
-                await src.CopyToAsync(dst);
-                return;
-            }
-
             // Megabits in decimal units: 10 Mbps gives 1,250,000 bytes per second.
             double bytesPerSecond = mbps * 1_000_000.0 / 8.0;
             var buffer = new byte[65536];
             var clock = System.Diagnostics.Stopwatch.StartNew();
             long written = 0;
-            var stallAfter = stallTimeout ?? System.Threading.Timeout.InfiniteTimeSpan;
-            using var stall = new System.Threading.CancellationTokenSource(stallAfter);
+            using var stall = new System.Threading.CancellationTokenSource(stallTimeout);
 
             int read;
             while ((read = await src.ReadAsync(buffer, stall.Token)) > 0)
             {
-                stall.CancelAfter(stallAfter);
+                stall.CancelAfter(stallTimeout);
                 await dst.WriteAsync(buffer.AsMemory(0, read));
                 written += read;
                 if (mbps <= 0) continue;   // unlimited: only the stall bound applies
